@@ -98,6 +98,13 @@ namespace MitaDor
                 // The SOURCE header has to reach the server before any MP3 bytes, or the server
                 // would read audio as part of the request.
                 await networkStream.WriteAsync(logonBytes, 0, logonBytes.Length);
+                // The server answers before it takes audio; anything but 200 (a wrong password, a
+                // mount in use) refuses the source.
+                var reply = new byte[256];
+                int replyLength = await networkStream.ReadAsync(reply, new CancellationTokenSource(5000).Token);
+                string status = Encoding.ASCII.GetString(reply, 0, replyLength).Split('\r')[0];
+                if (status.Split(' ').ElementAtOrDefault(1) != "200")
+                    throw new IOException($"Server refused the source: {status}");
 
                 // Start the streaming infrastructure with the configured bitrate
                 waveIn = new WasapiLoopbackCapture();
