@@ -24,7 +24,7 @@ namespace MitaDor
 
             try
             {
-                var station = new RadioStation();
+                using var station = new RadioStation();
                 await station.InitializeAsync();
                 await station.RunAsync();
             }

@@ -47,6 +47,8 @@ namespace MitaDor
 
         // Console buffer for flicker-free updates
         private readonly System.Text.StringBuilder displayBuffer = new System.Text.StringBuilder(4096);
+        // Held by each redraw, and by the help and report screens while they own the console.
+        private readonly SemaphoreSlim screen = new SemaphoreSlim(1, 1);
 
         // Schedule hot reload tracking
         private DateTime? scheduleLastChecked = null;
@@ -412,9 +414,10 @@ namespace MitaDor
                     var now = DateTime.Now;
 
                     // Force complete redraw every 30 seconds to prevent artifacts
-                    if ((now - lastFullRedraw).TotalSeconds >= 30)
+                    if ((now - lastFullRedraw).TotalSeconds >= 30 && screen.Wait(0))
                     {
                         Console.Clear();
+                        screen.Release();
                         lastFullRedraw = now;
                     }
 
@@ -530,8 +533,10 @@ namespace MitaDor
                 case ConsoleKey.Escape:
                 case ConsoleKey.Q:
                     Logger.Log("Shutdown requested by user", Logger.LogLevel.Info);
-                    // Cancelling the shared source ends every loop and lets RunAsync return.
+                    // Cancelling the shared source ends every loop; the running playlist has a
+                    // token of its own, so the audio manager is stopped too and RunAsync returns.
                     cancellationTokenSource.Cancel();
+                    audioManager.Stop();
                     break;
 
                 case ConsoleKey.F5:
@@ -542,7 +547,8 @@ namespace MitaDor
 
                 case ConsoleKey.F6:
                     // Generate monthly report
-                    await GenerateMonthlyReport();
+                    await screen.WaitAsync();
+                    try { await GenerateMonthlyReport(); } finally { screen.Release(); }
                     break;
 
                 case ConsoleKey.F7:
@@ -553,7 +559,8 @@ namespace MitaDor
 
                 case ConsoleKey.F1:
                     // Show help
-                    ShowHelp();
+                    await screen.WaitAsync();
+                    try { ShowHelp(); } finally { screen.Release(); }
                     break;
             }
         }
@@ -763,6 +770,8 @@ namespace MitaDor
         /// </summary>
         private void UpdateDisplay()
         {
+            if (!screen.Wait(0))
+                return;
             try
             {
                 // Update current track elapsed time
@@ -800,6 +809,10 @@ namespace MitaDor
             catch
             {
                 // Ignore display errors
+            }
+            finally
+            {
+                screen.Release();
             }
         }
 

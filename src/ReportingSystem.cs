@@ -163,10 +163,8 @@ namespace MitaDor
             string csvPath = Path.Combine(reportsDirectory, $"broadcast_{stationName}_{year}-{month:00}.csv");
             
             // Passing false overwrites any earlier report for the same station and month.
+            // Encoding.UTF8 writes the BOM, for Excel compatibility.
             using var writer = new StreamWriter(csvPath, false, Encoding.UTF8);
-            
-            // Add BOM for Excel compatibility
-            await writer.WriteAsync("\uFEFF");
             
             // Write header
             if (useRomanian)
