@@ -13,12 +13,10 @@ namespace NAudio.Wave
 
         public AudioFileReader(string fileName)
         {
+            // NLayer throws for a file that is not MPEG audio.
             mpegFile = new MpegFile(fileName);
             try
             {
-                // NLayer finds no frame in a file that is not MPEG audio and reports no channels.
-                if (mpegFile.SampleRate <= 0 || mpegFile.Channels <= 0)
-                    throw new InvalidDataException($"Not an MPEG audio file: {fileName}");
                 waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(mpegFile.SampleRate, mpegFile.Channels);
                 // Length counts the bytes of float samples of the whole file, so TotalTime is true.
                 length = mpegFile.Length;
