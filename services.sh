@@ -6,7 +6,8 @@
 #   bash services.sh [command ...]
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
-state="$root/.services"
+# Shared by every checkout, as the services themselves are.
+state=/tmp/mitador-services
 mkdir -p "$state"
 
 need=()
