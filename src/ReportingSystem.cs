@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -408,13 +409,16 @@ namespace MitaDor
         {
             var name = Path.GetFileNameWithoutExtension(filename);
             // The whole name is tried first. A name like "2024-11-04_08-30-00" fails that parse
-            // and falls back to the part before the first underscore, which gives midnight of that
-            // day.
+            // and falls back to the part before the first underscore: a saved playlist's
+            // "yyyy-MM-dd-HH" gives that day and hour in any time zone, anything else that parses
+            // (e.g. "2024-11-04") gives midnight of that day.
             if (DateTime.TryParse(name, out var date))
                 return date;
             
             // Try parsing filename with pattern like "2024-11-04_08-30-00"
             var parts = name.Split('_');
+            if (DateTime.TryParseExact(parts[0], "yyyy-MM-dd-HH", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+                return date;
             // Split always returns at least one element, so this length check always passes.
             if (parts.Length >= 1 && DateTime.TryParse(parts[0], out date))
                 return date;

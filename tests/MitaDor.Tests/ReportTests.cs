@@ -26,7 +26,8 @@ public class ReportTests
         var day = new DateTime(2025, 3, 4, 10, 0, 0);
         SavePlaylist("2025-03-04-10_playlist.json", ('M', "Artist A - Song A", day), ('H', "Artist B - Song B", day),
             ('M', "Artist A - Song A", day), ('J', "Jingle", day), ('C', "Advert", day));
-        SavePlaylist("2025-03-05-11_playlist.json", ('M', "Artist A - Song A", day.AddDays(1)));
+        // Saved at 21:00: "-21" must not be read as a UTC offset.
+        SavePlaylist("2025-03-05-21_playlist.json", ('M', "Artist A - Song A", day.AddDays(1)));
 
         await new ReportingSystem("TestStation").GenerateBroadcastReportAsync(2025, 3, romanian);
 
@@ -42,8 +43,9 @@ public class ReportTests
         Assert.Contains("Commercial Content: 16.7% (Max: 20%)", compliance);
         var rotation = File.ReadAllLines(Path.Combine(ReportFolder, "rotation_analysis_TestStation_2025-03.csv"));
         Assert.StartsWith("Artist A - Song A,Music,3,2025-03-04 10:00,2025-03-05 10:00,2,1.5,2025-03-04,2", rotation[1]);
-        Assert.Contains("Total items played: 6",
-            File.ReadAllText(Path.Combine(ReportFolder, "detailed_report_TestStation_2025-03.txt")));
+        string detailed = File.ReadAllText(Path.Combine(ReportFolder, "detailed_report_TestStation_2025-03.txt"));
+        Assert.Contains("Total items played: 6", detailed);
+        Assert.Contains($"21:00 {new string('█', 10)} 1", detailed);
     }
 
     [Fact]
