@@ -1,4 +1,5 @@
 // AudioManager.cs with volume support
+using System.Diagnostics;
 using System.IO;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -27,8 +28,8 @@ namespace MitaDor
         /// </summary>
         private readonly MixingSampleProvider mainMixer;
         /// <summary>
-        /// Every mixer input passes through this stage. InjectFixedItem lowers it for a break and
-        /// then restores it from MasterVolume.
+        /// Every mixer input passes through this stage. InjectFixedItem lowers it under a break
+        /// (whose own gain makes up for it) and then restores it from MasterVolume.
         /// </summary>
         private readonly VolumeSampleProvider masterVolume;
         private List<PlaylistEntry> currentPlaylist;
@@ -45,8 +46,8 @@ namespace MitaDor
         public bool IsPlaying => outputDevice?.PlaybackState == PlaybackState.Playing;
 
         /// <summary>
-        /// The last channel is marked as the priority channel. GetAvailableChannel and
-        /// InjectFixedItem both depend on this.
+        /// The last channel is marked as the priority channel. GetAvailableChannel depends on
+        /// this; InjectFixedItem plays each break on a priority channel of its own.
         /// </summary>
         public AudioManager(int channelCount = 4)
         {
@@ -93,8 +94,9 @@ namespace MitaDor
             catch (Exception ex)
             {
                 Logger.Log($"Audio init error: {ex.Message}", Logger.LogLevel.Error);
-                // Rethrows after logging, so a failed construction never yields a half-built
-                // manager.
+                // Rethrows after logging and releasing the device, so a failed construction never
+                // yields a half-built manager.
+                outputDevice?.Dispose();
                 throw;
             }
         }
@@ -106,10 +108,14 @@ namespace MitaDor
         // Async control
         private CancellationTokenSource _cancellationTokenSource;
         /// <summary>
-        /// Allows one playlist run or one injected item at a time. A second PlayPlaylistAsync or
-        /// InjectFixedItem waits until the current one returns.
+        /// Allows one playlist run at a time. A second PlayPlaylistAsync cancels the current run
+        /// and waits until it returns.
         /// </summary>
         private readonly SemaphoreSlim _playbackSemaphore = new(1, 1);
+        /// <summary>
+        /// Allows one injected item at a time; it plays over a running playlist.
+        /// </summary>
+        private readonly SemaphoreSlim _breakSemaphore = new(1, 1);
         /// <summary>
         /// Guards currentPlaylist and currentTrackIndex, which the UI events read while the play
         /// loop advances them.
@@ -129,13 +135,13 @@ namespace MitaDor
                 return false;
             }
 
-            // The semaphore is taken before the old token is cancelled and the channels are
-            // cleared, so no other run can start between those steps.
+            // Cancel any existing run first, so it ends now instead of after its last entry. The
+            // semaphore is then taken before the channels are cleared, so no other run can start
+            // between those steps.
+            _cancellationTokenSource?.Cancel();
             await _playbackSemaphore.WaitAsync();
             try
             {
-                // Reset state and cancel any existing operations
-                _cancellationTokenSource?.Cancel();
                 // Each run gets a fresh token. A token that was cancelled earlier would otherwise
                 // end the new run at once.
                 _cancellationTokenSource = new CancellationTokenSource();
@@ -175,7 +181,9 @@ namespace MitaDor
             }
             finally
             {
-                _playbackSemaphore.Release();
+                // A run that ends after Dispose has no semaphore left to release.
+                if (!isDisposed)
+                    _playbackSemaphore.Release();
             }
         }
 
@@ -441,7 +449,7 @@ namespace MitaDor
                 {
                     // The wait is measured from now, not from the track position. The 300 ms
                     // fade-in above has already used part of it.
-                    await Task.Delay(fadeOutStartTime, ct);
+                    await WaitPlayTimeAsync(fadeOutStartTime, ct);
                 }
 
                 // A cancelled delay throws, so this check only matters when the wait was skipped.
@@ -485,7 +493,7 @@ namespace MitaDor
                 
                 if (playDuration2 > TimeSpan.Zero && !ct.IsCancellationRequested)
                 {
-                    await Task.Delay(playDuration2, ct);
+                    await WaitPlayTimeAsync(playDuration2, ct);
                 }
 
                 // Clean up
@@ -577,7 +585,7 @@ namespace MitaDor
                 
                 // A cancelled token makes the delay throw, so the final values below are set only
                 // when the fade runs to the end.
-                await Task.Delay(stepDelay, ct);
+                await WaitPlayTimeAsync(TimeSpan.FromMilliseconds(stepDelay), ct);
             }
             
             // Ensure final values
@@ -648,7 +656,7 @@ namespace MitaDor
                 
                 if (waitDuration > TimeSpan.Zero && !ct.IsCancellationRequested)
                 {
-                    await Task.Delay(waitDuration, ct);
+                    await WaitPlayTimeAsync(waitDuration, ct);
                 }
                 
                 // Fade out if needed
@@ -667,7 +675,7 @@ namespace MitaDor
                 if (NeedsGapAfter(track.Category) && !ct.IsCancellationRequested)
                 {
                     // A 200 ms gap follows C, P and A entries only.
-                    await Task.Delay(200, ct);
+                    await WaitPlayTimeAsync(TimeSpan.FromMilliseconds(200), ct);
                 }
 
                 Logger.Log($"Completed playing: {track.SongName}", Logger.LogLevel.Info);
@@ -886,7 +894,7 @@ namespace MitaDor
                 Logger.Log($"Voiceover duration: {voiceoverDuration:mm\\:ss}", Logger.LogLevel.Info);
                 
                 // Play voiceover completely - voice has priority over previous track's outro
-                await Task.Delay(voiceoverDuration, ct);
+                await WaitPlayTimeAsync(voiceoverDuration, ct);
                 
                 // Voiceover finished, remove it
                 mainMixer.RemoveMixerInput(voiceChannel.Output);
@@ -922,7 +930,7 @@ namespace MitaDor
                         // Wait before starting the mix
                         if (remainingBeforeMix > TimeSpan.Zero)
                         {
-                            await Task.Delay(remainingBeforeMix, ct);
+                            await WaitPlayTimeAsync(remainingBeforeMix, ct);
                         }
                         
                         if (!ct.IsCancellationRequested)
@@ -968,7 +976,7 @@ namespace MitaDor
                                 
                                 if (nextPlayDuration > TimeSpan.Zero && !ct.IsCancellationRequested)
                                 {
-                                    await Task.Delay(nextPlayDuration, ct);
+                                    await WaitPlayTimeAsync(nextPlayDuration, ct);
                                 }
                                 
                                 // Clean up the next track
@@ -989,10 +997,12 @@ namespace MitaDor
                                 Logger.Log($"Error in crossfade: {ex.Message}", Logger.LogLevel.Error);
                                 nextAudio?.Dispose();
                                 
-                                // If crossfade fails, just finish normally
-                                if (remainingDuration > TimeSpan.Zero && !ct.IsCancellationRequested)
+                                // If crossfade fails, just finish normally: after the wait above,
+                                // only the mix time is left of the music
+                                var musicLeft = remainingBeforeMix > TimeSpan.Zero ? mixDuration : remainingDuration;
+                                if (musicLeft > TimeSpan.Zero && !ct.IsCancellationRequested)
                                 {
-                                    await Task.Delay(remainingDuration, ct);
+                                    await WaitPlayTimeAsync(musicLeft, ct);
                                 }
                             }
                         }
@@ -1002,7 +1012,7 @@ namespace MitaDor
                         // No mixing needed, just finish playing
                         if (remainingDuration > TimeSpan.Zero && !ct.IsCancellationRequested)
                         {
-                            await Task.Delay(remainingDuration, ct);
+                            await WaitPlayTimeAsync(remainingDuration, ct);
                         }
                         
                         // Fade out if needed
@@ -1062,6 +1072,7 @@ namespace MitaDor
             NAudio.Wave.AudioFileReader? musicAudio = null;
             NAudio.Wave.AudioFileReader? voiceAudio = null;
             NAudio.Wave.AudioFileReader? nextAudio = null;
+            bool voiceStarted = false;
             
             try
             {
@@ -1125,7 +1136,7 @@ namespace MitaDor
                 // Wait until it's time to start the voiceover
                 if (waitBeforeVoiceover > TimeSpan.Zero && !ct.IsCancellationRequested)
                 {
-                    await Task.Delay(waitBeforeVoiceover, ct);
+                    await WaitPlayTimeAsync(waitBeforeVoiceover, ct);
                 }
                 
                 if (ct.IsCancellationRequested)
@@ -1138,6 +1149,7 @@ namespace MitaDor
                 voiceChannel.LoadTrack(voiceAudio.ToSampleProvider());
                 voiceChannel.SetVolume(1.2f); // Normal voiceover volume
                 mainMixer.AddMixerInput(voiceChannel.Output);
+                voiceStarted = true;
                 
                 // Update UI for voiceover
                 OnTrackChanged?.Invoke(this, new NowPlayingEventArgs
@@ -1152,7 +1164,7 @@ namespace MitaDor
                 var overlapDuration = overlap;
                 if (overlapDuration > TimeSpan.Zero && !ct.IsCancellationRequested)
                 {
-                    await Task.Delay(overlapDuration, ct);
+                    await WaitPlayTimeAsync(overlapDuration, ct);
                 }
                 
                 // Overlap is done, stop the music outro
@@ -1180,7 +1192,7 @@ namespace MitaDor
                         // Wait until the right moment to start the mix
                         if (remainingVoiceTime - mixBeforeVoiceEnd > TimeSpan.Zero)
                         {
-                            await Task.Delay(remainingVoiceTime - mixBeforeVoiceEnd, ct);
+                            await WaitPlayTimeAsync(remainingVoiceTime - mixBeforeVoiceEnd, ct);
                         }
                         
                         if (ct.IsCancellationRequested)
@@ -1205,7 +1217,7 @@ namespace MitaDor
                         mainMixer.AddMixerInput(nextChannel.Output);
                         
                         // Mix for the configured amount
-                        await Task.Delay(mixBeforeVoiceEnd, ct);
+                        await WaitPlayTimeAsync(mixBeforeVoiceEnd, ct);
                         
                         // Now remove voice and bring next track up
                         mainMixer.RemoveMixerInput(voiceChannel.Output);
@@ -1222,7 +1234,7 @@ namespace MitaDor
                             nextRemainingTime = TimeSpan.Zero;
                         if (nextRemainingTime > TimeSpan.Zero && !ct.IsCancellationRequested)
                         {
-                            await Task.Delay(nextRemainingTime, ct);
+                            await WaitPlayTimeAsync(nextRemainingTime, ct);
                         }
                         
                         // Fade out next track if needed
@@ -1250,7 +1262,7 @@ namespace MitaDor
                 {
                     if (remainingVoiceTime > TimeSpan.Zero && !ct.IsCancellationRequested)
                     {
-                        await Task.Delay(remainingVoiceTime, ct);
+                        await WaitPlayTimeAsync(remainingVoiceTime, ct);
                     }
                     
                     // Clean up voiceover
@@ -1293,9 +1305,13 @@ namespace MitaDor
                 }
                 catch { }
                 
-                // Try to play them normally as fallback
-                await PlayTrack(music, ct);
-                await PlayTrack(voiceover, ct);
+                // Try to play them normally as fallback, unless the voice has started: by then
+                // both were heard
+                if (!voiceStarted)
+                {
+                    await PlayTrack(music, ct);
+                    await PlayTrack(voiceover, ct);
+                }
             }
         }
 
@@ -1319,7 +1335,25 @@ namespace MitaDor
             {
                 float currentVolume = fromVolume + (volumeStep * i);
                 channel.SetVolume(currentVolume);
-                await Task.Delay(stepDelay, ct);
+                await WaitPlayTimeAsync(TimeSpan.FromMilliseconds(stepDelay), ct);
+            }
+        }
+
+        /// <summary>
+        /// Waits for the given time of play. Time that the device spends paused does not count, so
+        /// entries and fades carry on where they were once playback resumes.
+        /// </summary>
+        private async Task WaitPlayTimeAsync(TimeSpan playTime, CancellationToken ct)
+        {
+            var clock = Stopwatch.StartNew();
+            var played = TimeSpan.Zero;
+            while (played < playTime)
+            {
+                var lap = clock.Elapsed;
+                var left = playTime - played;
+                await Task.Delay(left < TimeSpan.FromMilliseconds(100) ? left : TimeSpan.FromMilliseconds(100), ct);
+                if (outputDevice.PlaybackState != PlaybackState.Paused)
+                    played += clock.Elapsed - lap;
             }
         }
 
@@ -1352,9 +1386,9 @@ namespace MitaDor
         /// </summary>
         public async Task InjectFixedItem(PlaylistEntry fixedItem)
         {
-            // Waits for the semaphore, so a break starts only when no playlist run holds it, not
-            // in the middle of one.
-            await _playbackSemaphore.WaitAsync();
+            // Waits only for another break, so a running playlist goes on under this one.
+            await _breakSemaphore.WaitAsync();
+            NAudio.Wave.AudioFileReader? audio = null;
             try
             {
                 Logger.Log($"📢 Breaking in with: {fixedItem.SongName}", Logger.LogLevel.Info);
@@ -1362,29 +1396,33 @@ namespace MitaDor
                 // Lower current volume for mix
                 masterVolume.Volume = 0.3f;
                 
-                // Play on priority channel (usually last channel)
-                var priorityChannel = channels.Last();
-                var audio = await LoadTrackAsync(fixedItem.Path);
+                // Play on a priority channel of its own, so the break takes no channel that the
+                // playlist is using
+                var priorityChannel = new ChannelStrip("Break", mainMixer.WaveFormat, true);
+                audio = await LoadTrackAsync(fixedItem.Path);
                 
-                priorityChannel.LoadTrack(audio.ToSampleProvider());
+                // The break's own gain makes up for the lowered master stage, so only the
+                // playlist is ducked
+                priorityChannel.LoadTrack(new VolumeSampleProvider(audio.ToSampleProvider()) { Volume = MasterVolume / 0.3f });
                 priorityChannel.SetVolume(1.5f); // Extra volume for breaks
                 
                 mainMixer.AddMixerInput(priorityChannel.Output);
                 
                 // Wait for it to finish
-                await Task.Delay(audio.TotalTime);
+                await WaitPlayTimeAsync(audio.TotalTime, CancellationToken.None);
                 
                 // Clean up
                 mainMixer.RemoveMixerInput(priorityChannel.Output);
                 priorityChannel.Stop();
-                audio.Dispose();
-                
-                // Restore volume
-                masterVolume.Volume = MasterVolume;
             }
             finally
             {
-                _playbackSemaphore.Release();
+                // Also when the file cannot be read
+                audio?.Dispose();
+                
+                // Restore volume
+                masterVolume.Volume = MasterVolume;
+                _breakSemaphore.Release();
             }
         }
 
@@ -1414,8 +1452,8 @@ namespace MitaDor
 
         public void Pause()
         {
-            // Pausing stops the device only. Task.Delay timers keep running, so entries still
-            // advance on schedule while paused.
+            // Pausing stops the device; WaitPlayTimeAsync holds the entries and fades while it is
+            // paused.
             outputDevice?.Pause();
         }
 
@@ -1432,14 +1470,13 @@ namespace MitaDor
         {
             if (!isDisposed)
             {
+                isDisposed = true;
                 Stop();
                 
                 _cancellationTokenSource?.Dispose();
                 _playbackSemaphore?.Dispose();
                 
                 outputDevice?.Dispose();
-                
-                isDisposed = true;
             }
         }
     }

@@ -14,6 +14,7 @@ namespace MitaDor
         private readonly VolumeSampleProvider volumeControl;
         private readonly SilenceProvider silence;
         private ISampleProvider currentSource;
+        private MediaFoundationResampler resampler;
 
         public string Name { get; }
         public bool IsActive { get; private set; }
@@ -42,6 +43,9 @@ namespace MitaDor
             // Removing all inputs also drops the silence provider; once the loaded track ends,
             // ReadFully makes the mixer pad with zeros.
             channelMixer.RemoveAllMixerInputs();
+            // The resampler of the track before is released with it.
+            resampler?.Dispose();
+            resampler = null;
 
             // Only rate and channel count are compared; a source must already be float samples for
             // the mixer to accept it.
@@ -51,7 +55,7 @@ namespace MitaDor
                 Logger.Log($"Resampling {Name} from {source.WaveFormat.SampleRate}Hz/{source.WaveFormat.Channels}ch to {channelMixer.WaveFormat.SampleRate}Hz/{channelMixer.WaveFormat.Channels}ch", Logger.LogLevel.Info);
                 // Example: a 44100 Hz mono file loaded into a 48000 Hz stereo channel is converted
                 // here before mixing.
-                var resampler = new MediaFoundationResampler(source.ToWaveProvider(), channelMixer.WaveFormat);
+                resampler = new MediaFoundationResampler(source.ToWaveProvider(), channelMixer.WaveFormat);
                 currentSource = resampler.ToSampleProvider();
             }
             else
@@ -74,6 +78,8 @@ namespace MitaDor
             // Restores the silence input so the channel keeps producing zeros after a stop.
             channelMixer.RemoveAllMixerInputs();
             channelMixer.AddMixerInput(silence);
+            resampler?.Dispose();
+            resampler = null;
             currentSource = null;
             IsActive = false;
         }

@@ -5,7 +5,7 @@ using NAudio.Wave.SampleProviders;
 
 namespace NAudio.Wave
 {
-    public class MediaFoundationResampler : IWaveProvider
+    public class MediaFoundationResampler : IWaveProvider, IDisposable
     {
         private readonly IWaveProvider output;
 
@@ -24,5 +24,10 @@ namespace NAudio.Wave
         public WaveFormat WaveFormat => output.WaveFormat;
 
         public int Read(byte[] buffer, int offset, int count) => output.Read(buffer, offset, count);
+
+        /// <summary>The managed providers hold nothing to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 }

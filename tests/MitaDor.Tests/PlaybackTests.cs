@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace MitaDor.Tests;
 
 public class PlaybackTests
@@ -51,6 +53,77 @@ public class PlaybackTests
             TestAudio.Entry(TestAudio.MakeMp3(Path.Combine(folder, "voice.mp3"), 2, 880), 'V'));
 
         Assert.Contains("Music with voiceover over outro completed", log);
+    }
+
+    [Fact]
+    public async Task MusicAndVoiceAreNotRepeatedWhenTheEntryAfterThemFails()
+    {
+        string folder = TestAudio.NewFolder();
+        // The voice outlasts the short music by more than the 4 s mix, so the entry after it is loaded.
+        string log = await PlayAndHearAsync(["music", "voice"],
+            TestAudio.Entry(TestAudio.MakeMp3(Path.Combine(folder, "music.mp3"), 2, 440), 'M'),
+            TestAudio.Entry(TestAudio.MakeMp3(Path.Combine(folder, "voice.mp3"), 6, 880), 'V'),
+            TestAudio.Entry(Path.Combine(folder, "missing.mp3"), 'M'));
+
+        Assert.DoesNotContain("Playing: music [M]", log);
+        Assert.DoesNotContain("Playing: voice [V]", log);
+    }
+
+    [Fact]
+    public async Task MusicAfterAVoiceEndsOnTimeWhenTheEntryAfterItFails()
+    {
+        string folder = TestAudio.NewFolder();
+        var voice = TestAudio.MakeMp3(Path.Combine(folder, "voice.mp3"), 2, 880);
+        var music = TestAudio.MakeMp3(Path.Combine(folder, "music.mp3"), 12, 440);
+        using var audio = new AudioManager(3);
+        var sinceMix = new Stopwatch();
+        audio.OnTrackChanged += (_, e) => { if (e.Current.SongName == "missing") sinceMix.Start(); };
+
+        // 12 s of music under a 2 s voice leaves 7.8 s, the last 5 s of them for the mix into the
+        // missing entry.
+        await audio.PlayPlaylistAsync([TestAudio.Entry(voice, 'V'), TestAudio.Entry(music, 'M'),
+            TestAudio.Entry(Path.Combine(folder, "missing.mp3"), 'M')]);
+
+        Assert.InRange(sinceMix.Elapsed.TotalSeconds, 4.5, 6.5);
+    }
+
+    [Fact]
+    public async Task ANewPlaylistTakesOverAtOnce()
+    {
+        string folder = TestAudio.NewFolder();
+        using var audio = new AudioManager(3);
+        var first = audio.PlayPlaylistAsync([TestAudio.Entry(TestAudio.MakeMp3(Path.Combine(folder, "long.mp3"), 8), 'M')]);
+        await Task.Delay(1000);
+        var started = new TaskCompletionSource<string>();
+        audio.OnTrackChanged += (_, e) => started.TrySetResult(e.Current.SongName);
+        var clock = Stopwatch.StartNew();
+
+        var second = audio.PlayPlaylistAsync([TestAudio.Entry(TestAudio.MakeMp3(Path.Combine(folder, "short.mp3"), 1), 'M')]);
+
+        Assert.Equal("short", await started.Task);
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(3), $"started after {clock.Elapsed}");
+        await Task.WhenAll(first, second);
+    }
+
+    [Fact]
+    public async Task PauseHoldsTheEntryUntilResume()
+    {
+        var tone = TestAudio.MakeMp3(Path.Combine(TestAudio.NewFolder(), "tone.mp3"), 3);
+        using var audio = new AudioManager(3);
+        using var meter = new LoopbackMeter();
+        var clock = Stopwatch.StartNew();
+        var playing = audio.PlayPlaylistAsync([TestAudio.Entry(tone, 'M')]);
+
+        await Task.Delay(1000);
+        audio.Pause();
+        await Task.Delay(4000);
+        meter.TakePeak();
+        audio.Resume();
+        await Task.Delay(1000);
+
+        Assert.True(meter.TakePeak() > 0.1f, "silent after resume");
+        await playing;
+        Assert.True(clock.Elapsed > TimeSpan.FromSeconds(6.5), $"ended after {clock.Elapsed}");
     }
 
     [Fact]

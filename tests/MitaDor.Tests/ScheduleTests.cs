@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace MitaDor.Tests;
 
 public class ScheduleTests
@@ -24,11 +26,11 @@ public class ScheduleTests
     }
 
     [Fact]
-    public async Task DueItemFiresOnceAndIsPlayedAsABreak()
+    public async Task DueItemFiresOnceAndBreaksIntoThePlayingMusic()
     {
         string folder = TestAudio.NewFolder();
         TestAudio.MakeMp3(Path.Combine(folder, "news.mp3"), 2, 550);
-        var warmUp = TestAudio.MakeMp3(Path.Combine(folder, "warm-up.mp3"), 1);
+        var music = TestAudio.MakeMp3(Path.Combine(folder, "music.mp3"), 10, 330);
         var due = DateTime.Now.AddSeconds(2);
         string file = Path.Combine(folder, "schedule.txt");
         File.WriteAllText(file, $"{(int)due.DayOfWeek},{due:HH:mm:ss},news.mp3,News");
@@ -40,15 +42,25 @@ public class ScheduleTests
 
         scheduler.LoadSchedule(file);
         scheduler.StartScheduler();
-        await audio.PlayPlaylistAsync([TestAudio.Entry(warmUp, 'M')]);
-        await Task.Delay(due.AddSeconds(3) - DateTime.Now);
+        var playing = audio.PlayPlaylistAsync([TestAudio.Entry(music, 'M')]);
+        await Task.Delay(due.AddSeconds(1.5) - DateTime.Now);
         scheduler.StopScheduler();
 
         var item = Assert.Single(fired).Item;
         Assert.Equal(('F', "News"), (item.Category, item.SongName));
         Assert.Equal(2.0, Math.Round(item.Duration.TotalSeconds, 1));
+        // The break plays at once, over the music, which is ducked under it.
         meter.TakePeak();
+        var clock = Stopwatch.StartNew();
         await audio.InjectFixedItem(item);
-        Assert.True(meter.TakePeak() > 0.1f);
+        Assert.InRange(clock.Elapsed.TotalSeconds, 1.9, 3);
+        Assert.True(meter.TakePeak() > 0.6f, "break ducked");
+        // A break that can't be read leaves the music at its level.
+        await Assert.ThrowsAnyAsync<IOException>(() => audio.InjectFixedItem(TestAudio.Entry(Path.Combine(folder, "gone.mp3"), 'F')));
+        meter.TakePeak();
+        await Task.Delay(300);
+        Assert.True(meter.TakePeak() > 0.3f, "music still ducked");
+        Assert.False(playing.IsCompleted);
+        await playing;
     }
 }
