@@ -44,6 +44,11 @@ namespace MitaDor
         private readonly StreamConfiguration config;
         private readonly object lockObj = new object();
         private readonly HttpClient httpClient;
+        /// <summary>
+        /// Held by HandleStreamingError and by MaintainConnectionAsync while they reconnect, so
+        /// only one of them disconnects and connects at a time.
+        /// </summary>
+        private readonly SemaphoreSlim reconnectLock = new SemaphoreSlim(1, 1);
         private bool isDisposed;
 
         #endregion
@@ -157,23 +162,33 @@ namespace MitaDor
         /// </summary>
         private async Task HandleStreamingError()
         {
-            Logger.Log("Streaming error detected, attempting reconnection...", Logger.LogLevel.Info);
-            OnStreamEvent?.Invoke(this, new StreamEventArgs
+            // A reconnect that MaintainConnectionAsync is making already is left to it.
+            if (!await reconnectLock.WaitAsync(0))
+                return;
+            try
             {
-                Type = StreamEventType.Reconnecting,
-                Message = "Streaming error, reconnecting..."
-            });
-
-            await DisconnectAsync();
-            await Task.Delay(5000);
-
-            if (await ConnectAsync())
-            {
+                Logger.Log("Streaming error detected, attempting reconnection...", Logger.LogLevel.Info);
                 OnStreamEvent?.Invoke(this, new StreamEventArgs
                 {
-                    Type = StreamEventType.Reconnected,
-                    Message = "Reconnected successfully"
+                    Type = StreamEventType.Reconnecting,
+                    Message = "Streaming error, reconnecting..."
                 });
+
+                await DisconnectAsync();
+                await Task.Delay(5000);
+
+                if (await ConnectAsync())
+                {
+                    OnStreamEvent?.Invoke(this, new StreamEventArgs
+                    {
+                        Type = StreamEventType.Reconnected,
+                        Message = "Reconnected successfully"
+                    });
+                }
+            }
+            finally
+            {
+                reconnectLock.Release();
             }
         }
 
@@ -186,6 +201,9 @@ namespace MitaDor
             // go to a closed stream.
             lock (lockObj)
             {
+                // A service that is let go can no longer call for a reconnect.
+                if (streamingService != null)
+                    streamingService.OnStreamingError -= HandleStreamingError;
                 streamingService?.StopStreaming();
                 streamingService = null;
 
@@ -230,23 +248,33 @@ namespace MitaDor
             {
                 try
                 {
-                    if (!IsConnected || !IsStreaming)
+                    // Taken before the check, so a reconnect that HandleStreamingError has just
+                    // made is seen as connected and kept.
+                    await reconnectLock.WaitAsync(cancellationToken);
+                    try
                     {
-                        Logger.Log("🔄 Connection lost, attempting reconnect...", Logger.LogLevel.Info);
-                        await DisconnectAsync();
-
-                        // A cancel here throws, and the catch below only logs it; the loop then
-                        // ends because the token is checked at the top.
-                        await Task.Delay(reconnectDelay, cancellationToken);
-
-                        if (await ConnectAsync())
+                        if (!IsConnected || !IsStreaming)
                         {
-                            reconnectDelay = 5000; // Reset delay on success
+                            Logger.Log("🔄 Connection lost, attempting reconnect...", Logger.LogLevel.Info);
+                            await DisconnectAsync();
+
+                            // A cancel here throws, and the catch below only logs it; the loop
+                            // then ends because the token is checked at the top.
+                            await Task.Delay(reconnectDelay, cancellationToken);
+
+                            if (await ConnectAsync())
+                            {
+                                reconnectDelay = 5000; // Reset delay on success
+                            }
+                            else
+                            {
+                                reconnectDelay = Math.Min(reconnectDelay * 2, 60000); // Exponential backoff
+                            }
                         }
-                        else
-                        {
-                            reconnectDelay = Math.Min(reconnectDelay * 2, 60000); // Exponential backoff
-                        }
+                    }
+                    finally
+                    {
+                        reconnectLock.Release();
                     }
 
                     await Task.Delay(10000, cancellationToken); // Check every 10 seconds

@@ -52,6 +52,30 @@ public class StreamTests
     }
 
     [Fact]
+    public async Task DroppedStreamIsReconnectedOnceWhileTheConnectionIsWatched()
+    {
+        var config = await ConfigurationAsync();
+        using var audio = new AudioManager(3);
+        await audio.PlayPlaylistAsync([TestAudio.Entry(TestAudio.MakeMp3(Path.Combine(TestAudio.NewFolder(), "tone.mp3"), 1), 'M')]);
+        using var stream = new StreamManager(config);
+        Assert.True(await stream.ConnectAsync());
+        using var watching = new CancellationTokenSource();
+        var watch = stream.MaintainConnectionAsync(watching.Token);
+
+        // Icecast drops the source 6 s into the watch's 10 s wait: the error handler reconnects
+        // from 8 s to 13 s, while the watch looks again at 10 s.
+        await Task.Delay(6000);
+        using var admin = new HttpClient();
+        admin.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("admin:adminpass"u8.ToArray()));
+        (await admin.GetAsync($"http://{config.ServerUrl}:{config.Port}/admin/killsource?mount=/{config.Mount}")).EnsureSuccessStatusCode();
+        await Task.Delay(10500);
+
+        Assert.True(stream.IsConnected && stream.IsStreaming);
+        watching.Cancel();
+        await watch;
+    }
+
+    [Fact]
     public async Task WrongSourcePasswordIsRefused()
     {
         var config = await ConfigurationAsync();
