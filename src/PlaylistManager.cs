@@ -22,7 +22,7 @@ public class PlaylistManager
     private readonly string stationName;
     private readonly Random random = new();
     private Dictionary<char, List<string>> categoryFiles;
-    private Dictionary<char, HashSet<string>> recentlyPlayed;
+    private Dictionary<char, List<string>> recentlyPlayed;
     private readonly object cacheLock = new();
     private DateTime lastCacheUpdate = DateTime.MinValue;
     private readonly TimeSpan cacheRefreshInterval = TimeSpan.FromMinutes(30);
@@ -31,14 +31,14 @@ public class PlaylistManager
     {
         this.stationName = stationName;
         this.categoryPaths = paths;
-        this.recentlyPlayed = new Dictionary<char, HashSet<string>>();
+        this.recentlyPlayed = new Dictionary<char, List<string>>();
 
         // Recent-play sets exist only for these letters; a category key outside them makes
         // SelectFileAsync throw on lookup.
         string clockLetters = "HMNJCPSVLAF";
         foreach (char letter in clockLetters)
         {
-            recentlyPlayed[letter] = new HashSet<string>();
+            recentlyPlayed[letter] = new List<string>();
         }
     }
 
@@ -56,13 +56,13 @@ public class PlaylistManager
         DateTime startTime = DateTime.Now;
 
         // Example: 60 minutes gives 3600 / 180 = 20 slots; the pattern is repeated until at least
-        // that long, and the loop stops at its end even if time is left.
+        // that long, and the loop goes round it again while time is left and it has found a file.
         int trackEstimate = (targetMinutes * 60) / 180; // Assume 3 min average tracks
         string expandedPattern = RepeatPattern(pattern, trackEstimate);
 
-        while (totalDuration < maxDuration && patternIndex < expandedPattern.Length)
+        while (totalDuration < maxDuration && (patternIndex < expandedPattern.Length || playlist.Any()))
         {
-            // patternIndex is always below the length here, so the modulo never wraps.
+            // Past the end of the pattern, the modulo wraps to its start.
             char category = expandedPattern[patternIndex % expandedPattern.Length];
             string file = await SelectFileAsync(category);
 
@@ -205,8 +205,7 @@ public class PlaylistManager
             int maxRecent = Math.Max(5, categoryFiles[category].Count / 3);
             if (recentlyPlayed[category].Count > maxRecent)
             {
-                // HashSet has no defined order, so First() is not guaranteed to be the earliest
-                // added.
+                // The list keeps the order of play, so First() is the earliest added.
                 var oldestFile = recentlyPlayed[category].First();
                 recentlyPlayed[category].Remove(oldestFile);
             }
@@ -404,7 +403,7 @@ public class PlaylistManager
 
         var monthlyStats = new Dictionary<string, Dictionary<char, int>>();
         var trackStats = new Dictionary<string, Dictionary<string, int>>();
-        var categoryDuration = new Dictionary<char, TimeSpan>();
+        var categoryDuration = new Dictionary<(string Month, char Category), TimeSpan>();
 
         foreach (var playlistFile in playlistFiles)
         {
@@ -437,12 +436,11 @@ public class PlaylistManager
 
                     trackStats[monthKey][trackKey]++;
 
-                    // Duration is summed across all months, so each month's file shows the total
-                    // over every playlist read.
-                    if (!categoryDuration.ContainsKey(entry.Category))
-                        categoryDuration[entry.Category] = TimeSpan.Zero;
+                    // Duration is summed for each month, like the play counts.
+                    if (!categoryDuration.ContainsKey((monthKey, entry.Category)))
+                        categoryDuration[(monthKey, entry.Category)] = TimeSpan.Zero;
 
-                    categoryDuration[entry.Category] += entry.Duration;
+                    categoryDuration[(monthKey, entry.Category)] += entry.Duration;
                 }
             }
             catch (Exception ex)
@@ -468,11 +466,12 @@ public class PlaylistManager
                 foreach (var category in monthlyStats[month].OrderBy(x => x.Key))
                 {
                     double percentage = (double)category.Value / totalCategories * 100;
-                    var duration = categoryDuration.ContainsKey(category.Key)
-                        ? categoryDuration[category.Key]
+                    var duration = categoryDuration.ContainsKey((month, category.Key))
+                        ? categoryDuration[(month, category.Key)]
                         : TimeSpan.Zero;
 
-                    await writer.WriteLineAsync($"  {category.Key}: {category.Value} plays ({percentage:F1}%) - Total duration: {duration:hh\\:mm\\:ss}");
+                    // Hours are counted in full, so a week's total of more than a day keeps its days.
+                    await writer.WriteLineAsync($"  {category.Key}: {category.Value} plays ({percentage:F1}%) - Total duration: {(int)duration.TotalHours:00}:{duration:mm\\:ss}");
                 }
 
                 await writer.WriteLineAsync();

@@ -197,7 +197,7 @@ namespace MitaDor
 
                 await writer.WriteLineAsync(
                     $"{dateStr},{(int)entry.Duration.TotalMinutes},{entry.Duration.Seconds},{entry.PlayCount}," +
-                    $"{entry.Category},{trackType},{title},{artist},{entry.Duration:hh\\:mm\\:ss}");
+                    $"{entry.Category},{trackType},{title},{artist},{entry.Duration * entry.PlayCount:hh\\:mm\\:ss}");
             }
 
             Logger.Log($"CSV report saved: {csvPath}", Logger.LogLevel.Info);
@@ -278,8 +278,9 @@ namespace MitaDor
             foreach (var entry in data)
             {
                 // Date comes from the playlist filename, so the hour is whatever time the filename
-                // carries. A date-only name puts every entry at hour 00.
-                hourlyPlays[entry.Date.Hour]++;
+                // carries. A date-only name puts every entry at hour 00. Each entry stands for
+                // PlayCount plays.
+                hourlyPlays[entry.Date.Hour] += entry.PlayCount;
             }
 
             for (int hour = 0; hour < 24; hour++)
@@ -477,8 +478,9 @@ namespace MitaDor
 
         private string ExtractTitle(string songName)
         {
+            // The title is all after the first separator, so "A - B - C" gives "B - C".
             if (songName.Contains(" - "))
-                return songName.Split(" - ")[1].Trim();
+                return songName.Split(" - ", 2)[1].Trim();
             return songName;
         }
 
@@ -510,8 +512,8 @@ namespace MitaDor
             var today = DateTime.Today;
             string reportPath = Path.Combine(reportsDirectory, $"daily_{stationName}_{today:yyyy-MM-dd}.txt");
             
-            // Get today's playlist
-            var playlistFile = Directory.GetFiles(playlistDirectory, $"{today:yyyy-MM-dd}*.json").FirstOrDefault();
+            // Get today's playlist: the latest hour's, as one is saved each hour
+            var playlistFile = Directory.GetFiles(playlistDirectory, $"{today:yyyy-MM-dd}*.json").OrderBy(f => f, StringComparer.Ordinal).LastOrDefault();
             if (string.IsNullOrEmpty(playlistFile))
             {
                 Logger.Log("No playlist found for today", Logger.LogLevel.Warning);

@@ -89,8 +89,9 @@ namespace MitaDor
         {
             DateTime now = DateTime.Now;
 
-            // Check every second for better accuracy
-            if ((now - lastCheckTime).TotalSeconds < 1)
+            // Check every second for better accuracy; a tick that comes a little early still counts,
+            // since a skipped one can step over the one-second match window
+            if ((now - lastCheckTime).TotalSeconds < 0.5)
                 return;
 
             lastCheckTime = now;
@@ -232,8 +233,9 @@ namespace MitaDor
                     // Wraps 1–7; for example, Saturday (6) plus 2 gives ((6+2-1)%7)+1 = 1, which
                     // is Monday.
                     int nextDay = ((currentDayOfWeek + i - 1) % 7) + 1;
+                    // At i = 7 that is today again: only the items already past come next week.
                     upcoming.AddRange(scheduleEntries
-                        .Where(e => e.DayOfWeek == nextDay)
+                        .Where(e => e.DayOfWeek == nextDay && (i < 7 || e.Time <= currentTime))
                         .OrderBy(e => e.Time)
                         .Take(count - upcoming.Count));
                 }

@@ -22,10 +22,12 @@ public class PlaylistTests
             ['C'] = Path.Combine(folder, "commercials")
         };
 
-        // 30 minutes make ten slots, "HMCJ" three times over; the empty C folder's slots are skipped.
+        // 30 minutes make ten slots, "HMCJ" three times over; the empty C folder's slots are skipped,
+        // and the pattern goes round again until the half hour is filled.
         var playlist = await new PlaylistManager("Test", paths).GeneratePlaylistAsync("HMCJ", 30);
 
-        Assert.Equal("HMJHMJHMJ", string.Concat(playlist.Select(e => e.Category)));
+        Assert.StartsWith("HMJHMJHMJHMJ", string.Concat(playlist.Select(e => e.Category)));
+        Assert.InRange(playlist.Sum(e => e.Duration.TotalMinutes), 30, 30.1);
         Assert.Equal(["Heavy Artist - Big Hit", "Some Artist - Nice Song", "Station Jingle"],
             playlist.Take(3).Select(e => e.SongName));
         Assert.Equal([3.0, 3.5, 4.0], playlist.Take(3).Select(e => Math.Round(e.Duration.TotalSeconds, 1)));
@@ -36,14 +38,30 @@ public class PlaylistTests
     }
 
     [Fact]
+    public async Task EachFileWaitsUntilTheOthersInItsRecentWindowHavePlayed()
+    {
+        string folder = TestAudio.NewFolder();
+        for (int i = 0; i < 6; i++)
+            TestAudio.MakeMp3(Path.Combine(folder, $"song{i}.mp3"), 3, 300 + 50 * i);
+
+        var picks = (await new PlaylistManager("Test", new() { ['M'] = folder }).GeneratePlaylistAsync("M", 3))
+            .Select(e => e.Path).ToList();
+
+        // Six files keep a window of five, so any six picks in a row are all different.
+        Assert.InRange(picks.Count, 60, 61);
+        for (int i = 6; i <= picks.Count; i++)
+            Assert.Equal(6, picks.Skip(i - 6).Take(6).Distinct().Count());
+    }
+
+    [Fact]
     public async Task StatisticsCountPlaysByCategoryForEachMonth()
     {
         var played = new DateTime(2024, 2, 10, 9, 0, 0);
         var playlist = new List<PlaylistEntry>
         {
-            new() { SongName = "A - One", Category = 'M', EstimatedTime = played, Duration = TimeSpan.FromMinutes(3) },
-            new() { SongName = "A - One", Category = 'M', EstimatedTime = played, Duration = TimeSpan.FromMinutes(3) },
-            new() { SongName = "B - Two", Category = 'M', EstimatedTime = played, Duration = TimeSpan.FromMinutes(3) },
+            new() { SongName = "A - One", Category = 'M', EstimatedTime = played, Duration = TimeSpan.FromHours(9) },
+            new() { SongName = "A - One", Category = 'M', EstimatedTime = played, Duration = TimeSpan.FromHours(9) },
+            new() { SongName = "B - Two", Category = 'M', EstimatedTime = played, Duration = TimeSpan.FromHours(9) },
             new() { SongName = "Jingle", Category = 'J', EstimatedTime = played, Duration = TimeSpan.FromSeconds(10) }
         };
         Directory.CreateDirectory(PlaylistFolder);
@@ -53,7 +71,7 @@ public class PlaylistTests
 
         string stats = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "stats", "2024-02_stats.txt"));
         Assert.Contains("  J: 1 plays (25.0%)", stats);
-        Assert.Contains("  M: 3 plays (75.0%)", stats);
+        Assert.Contains("  M: 3 plays (75.0%) - Total duration: 27:00:00", stats);
         Assert.Contains(" 1. 2x - A - One", stats);
     }
 }

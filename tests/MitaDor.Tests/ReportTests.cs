@@ -19,8 +19,8 @@ public class ReportTests
     }
 
     [Theory]
-    [InlineData(false, "Broadcast Date,", "2025-03-04,3,30,2,M,TO,Song A,Artist A,00:03:30")]
-    [InlineData(true, "Data difuzării,", "4/3/2025,3,30,2,M,TO,Song A,Artist A,00:03:30")]
+    [InlineData(false, "Broadcast Date,", "2025-03-04,3,30,2,M,TO,Song A,Artist A,00:07:00")]
+    [InlineData(true, "Data difuzării,", "4/3/2025,3,30,2,M,TO,Song A,Artist A,00:07:00")]
     public async Task MonthOfPlaylistsMakesTheFourReports(bool romanian, string header, string firstRow)
     {
         var day = new DateTime(2025, 3, 4, 10, 0, 0);
@@ -45,7 +45,8 @@ public class ReportTests
         Assert.StartsWith("Artist A - Song A,Music,3,2025-03-04 10:00,2025-03-05 10:00,2,1.5,2025-03-04,2", rotation[1]);
         string detailed = File.ReadAllText(Path.Combine(ReportFolder, "detailed_report_TestStation_2025-03.txt"));
         Assert.Contains("Total items played: 6", detailed);
-        Assert.Contains($"21:00 {new string('█', 10)} 1", detailed);
+        Assert.Contains($"10:00 {new string('█', 40)} 5", detailed);
+        Assert.Contains($"21:00 {new string('█', 8)} 1", detailed);
     }
 
     [Fact]
@@ -54,7 +55,10 @@ public class ReportTests
         foreach (var old in Directory.GetFiles(PlaylistFolder, $"{DateTime.Today:yyyy-MM-dd}*.json"))
             File.Delete(old);
         var now = DateTime.Now;
-        SavePlaylist($"{now:yyyy-MM-dd-HH}_playlist.json", ('M', "Played One", now.AddMinutes(-5)),
+        // A playlist is saved each hour; the report reads the latest.
+        for (int hour = 0; hour < 23; hour++)
+            SavePlaylist($"{now:yyyy-MM-dd}-{hour:00}_playlist.json", ('M', "Earlier", now.AddHours(-1)));
+        SavePlaylist($"{now:yyyy-MM-dd}-23_playlist.json", ('M', "Played One", now.AddMinutes(-5)),
             ('M', "Played Two", now.AddMinutes(-2)), ('J', "Coming Up", now.AddMinutes(5)));
 
         await new ReportingSystem("TestStation").GenerateDailyReportAsync();
