@@ -30,9 +30,9 @@ namespace MitaDor
             }
             catch (Exception ex)
             {
-                // Fatal errors are written to the log at Info level and shown on the console, then
-                // the program waits for a key.
-                Logger.Log("Critical error: " + ex.Message, Logger.LogLevel.Info);
+                // Fatal errors are written to the log at Critical level and shown on the console,
+                // then the program waits for a key.
+                Logger.Log("Critical error: " + ex.Message, Logger.LogLevel.Critical);
                 Console.WriteLine("Critical error occurred: " + ex.Message);
                 Console.WriteLine("Press any key to exit...");
                 Console.ReadKey();

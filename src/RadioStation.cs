@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -165,9 +166,9 @@ namespace MitaDor
             // The argument is the crossfade length in seconds.
             audioManager = new AudioManager(3); // 3-second crossfade
             audioManager.OnTrackChanged += OnTrackChanged;
-            // float.Parse uses the current culture, so the decimal separator in masterVolume must
-            // match the machine's locale. If the value does not parse, initialization throws.
-            audioManager.SetVolume(float.Parse(settings.Get("masterVolume", "0.75")));
+            // masterVolume is read with a decimal point whatever the machine's locale. If the value
+            // does not parse, initialization throws.
+            audioManager.SetVolume(float.Parse(settings.Get("masterVolume", "0.75"), CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -457,7 +458,15 @@ namespace MitaDor
                 if (Console.KeyAvailable)
                 {
                     var key = Console.ReadKey(true);
-                    await HandleKeyPress(key.Key);
+                    // A failing handler is logged, so the keys, Q among them, keep working.
+                    try
+                    {
+                        await HandleKeyPress(key.Key);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log($"Key {key.Key} error: {ex.Message}", Logger.LogLevel.Error);
+                    }
                 }
 
                 await Task.Delay(UI_UPDATE_INTERVAL_MS, ct);
@@ -659,7 +668,7 @@ namespace MitaDor
                 int durationMinutes = int.Parse(settings.Get("playlistDurationMinutes", "60"));
 
                 currentPlaylist = await playlistManager.GeneratePlaylistAsync(pattern, durationMinutes);
-                nextPlaylistRefresh = DateTime.Now.AddHours(double.Parse(settings.Get("playlistRefreshHours", "1")));
+                nextPlaylistRefresh = DateTime.Now.AddHours(double.Parse(settings.Get("playlistRefreshHours", "1"), CultureInfo.InvariantCulture));
 
                 Logger.Log($"Playlist refreshed with {currentPlaylist.Count} tracks. Next refresh at {nextPlaylistRefresh:HH:mm}",
                           Logger.LogLevel.Info);
@@ -758,9 +767,8 @@ namespace MitaDor
         {
             if (songName.Contains(" - "))
             {
-                // Only the second part is taken. For "A - B - C" the title is "B", and "C" is
-                // dropped.
-                return songName.Split(new[] { " - " }, StringSplitOptions.None)[1].Trim();
+                // All after the first separator is taken. For "A - B - C" the title is "B - C".
+                return songName.Split(new[] { " - " }, 2, StringSplitOptions.None)[1].Trim();
             }
             return songName;
         }
@@ -827,11 +835,13 @@ namespace MitaDor
             int boxWidth = Math.Min(Console.WindowWidth - 1, 80);
             string horizontalLine = new string('═', boxWidth - 2);
 
-            Console.ForegroundColor = ConsoleColor.Cyan;
+            // The header goes out with the rest of the buffer, so its colour is set by escape
+            // codes in the text: cyan here, reset after the box.
+            sb.Append("\u001b[36m");
             sb.AppendLine(("╔" + horizontalLine + "╗").PadLeft((Console.WindowWidth + boxWidth) / 2));
             sb.AppendLine(("║" + CenterTextInBox("CalteRex.Host Professional Edition v2.0", boxWidth - 2) + "║").PadLeft((Console.WindowWidth + boxWidth) / 2));
             sb.AppendLine(("╚" + horizontalLine + "╝").PadLeft((Console.WindowWidth + boxWidth) / 2));
-            Console.ResetColor();
+            sb.Append("\u001b[0m");
             sb.AppendLine();
         }
 

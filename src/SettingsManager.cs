@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -137,11 +138,12 @@ namespace MitaDor
             {
                 if (isFloat)
                 {
-                    if (!float.TryParse(settings[key], out float val) || val < min || val > max)
+                    // Read and written with a decimal point, whatever the machine's locale.
+                    if (!float.TryParse(settings[key], NumberStyles.Float, CultureInfo.InvariantCulture, out float val) || val < min || val > max)
                     {
                         // Out-of-range or unparsable values become the midpoint, e.g. masterVolume
                         // 1.5 becomes 0.5.
-                        settings[key] = ((min + max) / 2).ToString();
+                        settings[key] = ((min + max) / 2).ToString(CultureInfo.InvariantCulture);
                         Logger.Log($"Invalid {key} value, using default: {settings[key]}", Logger.LogLevel.Warning);
                     }
                 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -54,6 +55,26 @@ public class SettingsTests : IDisposable
 
         Assert.Equal("32768", settings.Get("serverPort"));
         Assert.Equal("0.5", settings.Get("masterVolume"));
+    }
+
+    [Fact]
+    public async Task VolumeKeepsItsDecimalPointUnderACommaCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var valid = new SettingsManager();
+            await valid.LoadAsync();
+            var outOfRange = await LoadFromUrlAsync(ShippedSettings.Replace("masterVolume=0.85", "masterVolume=1.5"));
+
+            Assert.Equal("0.85", valid.Get("masterVolume"));
+            Assert.Equal("0.5", outOfRange.Get("masterVolume"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     /// <summary>Loads settings with the settings-URL variable naming a local server of this text.</summary>
