@@ -1350,8 +1350,7 @@ namespace MitaDor
             while (played < playTime)
             {
                 var lap = clock.Elapsed;
-                var left = playTime - played;
-                await Task.Delay(left < TimeSpan.FromMilliseconds(100) ? left : TimeSpan.FromMilliseconds(100), ct);
+                await Task.Delay(TimeSpan.FromMilliseconds(Math.Min((playTime - played).TotalMilliseconds, 100)), ct);
                 if (outputDevice.PlaybackState != PlaybackState.Paused)
                     played += clock.Elapsed - lap;
             }
