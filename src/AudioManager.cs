@@ -1,4 +1,3 @@
-// AudioManager.cs with volume support
 using System.Diagnostics;
 using System.IO;
 using NAudio.Wave;
@@ -227,8 +226,6 @@ namespace MitaDor
                     current = currentPlaylist[currentTrackIndex];
                     next = currentTrackIndex + 1 < currentPlaylist.Count ? 
                         currentPlaylist[currentTrackIndex + 1] : null;
-                    var upcoming = currentTrackIndex + 2 < currentPlaylist.Count ? 
-                        currentPlaylist[currentTrackIndex + 2] : null;
                 }
 
                 Logger.Log($"Processing track {currentTrackIndex + 1}/{currentPlaylist.Count}: {current.SongName}", Logger.LogLevel.Info);
@@ -337,7 +334,7 @@ namespace MitaDor
                 return false;
             }
             
-            // Don't mix with jingles/adverts/commercials
+            // Don't mix with commercials, promos, live shows, announcements or fixed items
             var noMixCategories = new HashSet<char> { 'C', 'P', 'L', 'A', 'F' };
             if (noMixCategories.Contains(current.Category) || 
                 noMixCategories.Contains(next.Category))
@@ -763,15 +760,15 @@ namespace MitaDor
             {
                 'M' => 0.9, // Music tracks: play 90% before mixing
                 'H' => 0.88, // Hit tracks: play most of it
-                'N' => 0.92, // Intro: most of the intro
+                'N' => 0.92, // Night music: most of it
                 'J' => 1.0, // Jingles: play fully
                 'V' => 1.0, // Voice tracks: play fully
                 'F' => 1.0, // Fixed items: play fully
                 'C' => 1.0, // Commercials: play fully
                 'P' => 1.0, // Promos: play fully
-                'L' => 1.0, // Legal: play fully
+                'L' => 1.0, // Live shows: play fully
                 'S' => 1.0, // Station ID: play fully
-                'A' => 1.0, // Adverts: play fully
+                'A' => 1.0, // Announcements: play fully
                 _ => 1.0
             };
             
@@ -792,7 +789,7 @@ namespace MitaDor
                 ('N', 'N') => TimeSpan.FromSeconds(7),
                 ('H', 'M') or ('M', 'H') => TimeSpan.FromSeconds(4),
 
-                // Longer transitions around intros
+                // Longer transitions around night music
                 (_, 'N') or ('N', _) when IsMusicCategory(fromCategory) => TimeSpan.FromSeconds(6),
 
                 // Voice, station ID and jingles into music
@@ -806,7 +803,7 @@ namespace MitaDor
                 // Direct transitions (no mixing needed)
                 ('C', _) or (_, 'C') => TimeSpan.Zero, // Commercials
                 ('P', _) or (_, 'P') => TimeSpan.Zero, // Promos
-                ('L', _) or (_, 'L') => TimeSpan.Zero, // Legal
+                ('L', _) or (_, 'L') => TimeSpan.Zero, // Live shows
 
                 // Default quick transition
                 _ => TimeSpan.FromSeconds(2)
@@ -1161,10 +1158,9 @@ namespace MitaDor
                 });
                 
                 // Play the overlap
-                var overlapDuration = overlap;
-                if (overlapDuration > TimeSpan.Zero && !ct.IsCancellationRequested)
+                if (overlap > TimeSpan.Zero && !ct.IsCancellationRequested)
                 {
-                    await WaitPlayTimeAsync(overlapDuration, ct);
+                    await WaitPlayTimeAsync(overlap, ct);
                 }
                 
                 // Overlap is done, stop the music outro
