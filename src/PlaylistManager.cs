@@ -139,12 +139,12 @@ public class PlaylistManager
                 // category only.
                 var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
                 var files = await GetFilesAsync(kvp.Value, "*.mp3", cts.Token);
-                return (level: kvp.Key, files);
+                return (category: kvp.Key, files);
             }
             catch (Exception ex)
             {
                 Logger.Log($"Error loading category {kvp.Key}: {ex.Message}", Logger.LogLevel.Warning);
-                return (level: kvp.Key, files: new List<string>());
+                return (category: kvp.Key, files: new List<string>());
             }
         });
 
@@ -155,8 +155,8 @@ public class PlaylistManager
             foreach (var result in results)
             {
                 // Shuffled once per load by sorting on random GUIDs.
-                categoryFiles[result.level] = result.files.OrderBy(_ => Guid.NewGuid()).ToList();
-                Logger.Log($"Category {result.level}: {result.files.Count} files loaded", Logger.LogLevel.Info);
+                categoryFiles[result.category] = result.files.OrderBy(_ => Guid.NewGuid()).ToList();
+                Logger.Log($"Category {result.category}: {result.files.Count} files loaded", Logger.LogLevel.Info);
             }
             lastCacheUpdate = DateTime.Now;
         }
