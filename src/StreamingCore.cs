@@ -89,11 +89,9 @@ namespace MitaDor
                 networkStream = client.GetStream();
 
                 // Send authentication & metadata
-                string username = config.Username;
-                string password = config.Password;
                 // Basic auth takes base64 of "user:pass"; for example "source:abc" becomes
                 // "c291cmNlOmFiYw==".
-                string authHeader = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}"));
+                string authHeader = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{config.Username}:{config.Password}"));
 
                 // Create Icecast source header with station metadata
                 string requestString = CreateRequestString(authHeader);
