@@ -163,8 +163,8 @@ namespace MitaDor
         /// </summary>
         private void InitializeAudioManager()
         {
-            // The argument is the crossfade length in seconds.
-            audioManager = new AudioManager(3); // 3-second crossfade
+            // Three channel strips; the last is the priority channel.
+            audioManager = new AudioManager(3);
             audioManager.OnTrackChanged += OnTrackChanged;
             // masterVolume is read with a decimal point whatever the machine's locale. If the value
             // does not parse, initialization throws.

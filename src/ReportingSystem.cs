@@ -81,9 +81,8 @@ namespace MitaDor
             Dictionary<string, TrackStats> trackStatistics,
             Dictionary<char, CategoryStats> categoryStatistics)
         {
-            // Despite its name, this counts plays per track for one whole playlist file. One
-            // BroadcastEntry per distinct track per day comes out of it, with PlayCount as the
-            // count.
+            // Counts plays per track in this playlist file, the one saved for its hour. One
+            // BroadcastEntry per distinct track comes out of it, with PlayCount as the count.
             var hourlyStats = new Dictionary<string, int>();
 
             foreach (var entry in playlist)
