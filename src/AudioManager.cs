@@ -1389,7 +1389,8 @@ namespace MitaDor
                 Logger.Log($"📢 Breaking in with: {fixedItem.SongName}", Logger.LogLevel.Info);
                 
                 // Lower current volume for mix
-                masterVolume.Volume = 0.3f;
+                const float duckedLevel = 0.3f;
+                masterVolume.Volume = duckedLevel;
                 
                 // Play on a priority channel of its own, so the break takes no channel that the
                 // playlist is using
@@ -1398,7 +1399,7 @@ namespace MitaDor
                 
                 // The break's own gain makes up for the lowered master stage, so only the
                 // playlist is ducked
-                priorityChannel.LoadTrack(new VolumeSampleProvider(audio.ToSampleProvider()) { Volume = MasterVolume / 0.3f });
+                priorityChannel.LoadTrack(new VolumeSampleProvider(audio.ToSampleProvider()) { Volume = MasterVolume / duckedLevel });
                 priorityChannel.SetVolume(1.5f); // Extra volume for breaks
                 
                 mainMixer.AddMixerInput(priorityChannel.Output);
